@@ -1,0 +1,96 @@
+#!/usr/bin/env bash
+# Runs each job of the updater from the start command, under the X display
+# that `make test` starts, against the update server stand-in, answering the
+# dialogs with xdotool. Ends with the line "N passed, N failed".
+set -u
+cd "$(dirname "$0")/.."
+root=$PWD
+download=$root/stubs/update-server/app/update/main.exe
+passed=0 failed=0 port=8700
+
+# Prints the id of the first window whose name matches the glob $1, waiting
+# up to 15 s for it.
+window() {
+  for _ in $(seq 75); do
+    for w in $(xdotool search --onlyvisible --name . 2>/dev/null); do
+      [[ $(xdotool getwindowname "$w" 2>/dev/null) == $1 ]] && echo "$w" && return 0
+    done
+    sleep 0.2
+  done
+  return 1
+}
+press_ok() { w=$(window "$1") && xdotool windowfocus --sync "$w" key Return; }
+click() { w=$(window "$1") && xdotool mousemove --window "$w" 5 5 click 1; }
+
+# Makes a fresh install folder ($dir/install; update.dat holds [file0] ver=$1
+# unless $1 is empty) and a served folder whose update.htm holds the lines $2,
+# then starts the updater there in the background ($updater; output in $out).
+start() {
+  dir=$(mktemp -d)
+  mkdir -p "$dir/install" "$dir/served/app/update"
+  [ -n "$1" ] && printf '[file0]\r\nver=%s\r\n' "$1" > "$dir/install/update.dat"
+  printf '%b' "$2" > "$dir/served/app/update/update.htm"
+  cp "$download" "$dir/served/app/update/main.exe"
+  out=$dir/out port=$((port + 1))
+  PORT=$port timeout 120 "$root/stubs/start.sh" "$dir/install" "$dir/served" > "$out" 2>&1 &
+  updater=$!
+}
+# Whether the updater exits by itself with status 0 within the timeout.
+exits() { wait "$updater"; }
+run() {
+  if "$1"; then passed=$((passed + 1)); echo "ok: $1"
+  else failed=$((failed + 1)); echo "FAILED: $1"; cat "$out"; fi
+}
+htm='[file0]\r\nver=2.0\r\nurl=http://update-server.example/app/update/main.exe\r\n'
+
+current_version_exits_quietly() {
+  start 2.0 "$htm"
+  exits && cmp -s "$dir/install/temp/tmp.html" "$dir/served/app/update/update.htm" &&
+    [ "$(ls "$dir/install")" = "$(printf 'libkernel32.so\ntemp\nupdate.dat\nupdate.exe')" ] &&
+    [ "$(cat "$dir/install/update.dat")" = "$(printf '[file0]\r\nver=2.0\r')" ]
+}
+
+declined_update_changes_nothing() {
+  start 1.0 "$htm"
+  click Cancel && exits && [ "$(cat "$dir/install/update.dat")" = "$(printf '[file0]\r\nver=1.0\r')" ] &&
+    [ "$(ls "$dir/install/temp")" = tmp.html ] && [ ! -e "$dir/install/决策星.exe" ]
+}
+
+update_replaces_and_starts_main_application() {
+  start "" "$htm"
+  cp /bin/sleep "$dir/决策星" && { "$dir/决策星" 300; echo $? > "$dir/main-status"; } 2> /dev/null &
+  echo old > "$dir/install/决策星.exe"
+  press_ok 消息提示 && window '已经下载3072 字节，全部共有3072字节' > /dev/null && press_ok 信息提示 && exits &&
+    [ "$(cat "$dir/main-status")" = 137 ] && cmp -s "$download" "$dir/install/决策星.exe" &&
+    [ "$(ls "$dir/install/temp")" = tmp.html ] && grep -q "main application started" "$out" &&
+    [ "$(cat "$dir/install/update.dat")" = "$(printf '[File0]\r\nver=2.0\r')" ] &&
+    PORT=$((port + 50)) timeout 60 "$root/stubs/start.sh" "$dir/install" "$dir/served" > /dev/null 2>&1 &&
+    [ "$(ls "$dir/install/temp")" = tmp.html ]
+}
+
+# The update shows its error in a 信息提示 box; the install folder keeps its
+# main application and update.dat, and the update window stays open.
+update_fails() {
+  start 1.0 "$1"
+  echo old > "$dir/install/决策星.exe"
+  press_ok 消息提示 && press_ok 信息提示 && window 决策星自动更新 > /dev/null && sleep 1 &&
+    [ "$(cat "$dir/install/决策星.exe")" = old ] &&
+    grep -q "ver=1.0" "$dir/install/update.dat" && kill -0 "$updater"
+  local status=$?
+  kill "$updater" 2> /dev/null
+  wait "$updater" 2> /dev/null
+  return $status
+}
+update_without_url_fails() { update_fails '[file0]\r\nver=2.0\r\n'; }
+update_of_missing_download_fails() {
+  update_fails '[file0]\r\nver=2.0\r\nurl=http://update-server.example/app/update/missing.exe\r\n'
+}
+
+make -s all >&2 || exit 1
+run current_version_exits_quietly
+run declined_update_changes_nothing
+run update_replaces_and_starts_main_application
+run update_without_url_fails
+run update_of_missing_download_fails
+echo "$passed passed, $failed failed"
+[ "$failed" = 0 ]
