@@ -13,5 +13,5 @@ port=${PORT:-8765}
 python3 "$here/update-server/server.py" "$port" "${2:-$here/update-server}" 2>/dev/null &
 server=$!
 trap 'kill $server' EXIT
-until (: >/dev/tcp/127.0.0.1/"$port") 2>/dev/null; do sleep 0.1; done
+until (: >/dev/tcp/127.0.0.1/"$port") 2>/dev/null; do kill -0 $server || exit 1; sleep 0.1; done
 cd "$install" && MONO_IOMAP=all http_proxy=http://127.0.0.1:$port mono update.exe

@@ -20,7 +20,7 @@ window() {
   return 1
 }
 press_ok() { w=$(window "$1") && xdotool windowfocus --sync "$w" key Return; }
-click() { w=$(window "$1") && xdotool mousemove --window "$w" 5 5 click 1; }
+click() { w=$(window "$1") && xdotool mousemove --window "$w" 12 12 click 1; }
 
 # Makes a fresh install folder ($dir/install; update.dat holds [file0] ver=$1
 # unless $1 is empty) and a served folder whose update.htm holds the lines $2,
@@ -37,9 +37,12 @@ start() {
 }
 # Whether the updater exits by itself with status 0 within the timeout.
 exits() { wait "$updater"; }
+# Runs the test $1, then ends the updater where it is still running.
 run() {
   if "$1"; then passed=$((passed + 1)); echo "ok: $1"
   else failed=$((failed + 1)); echo "FAILED: $1"; cat "$out"; fi
+  kill "$updater" 2> /dev/null
+  wait "$updater" 2> /dev/null
 }
 htm='[file0]\r\nver=2.0\r\nurl=http://update-server.example/app/update/main.exe\r\n'
 
@@ -76,21 +79,29 @@ update_fails() {
   press_ok 消息提示 && press_ok 信息提示 && window 决策星自动更新 > /dev/null && sleep 1 &&
     [ "$(cat "$dir/install/决策星.exe")" = old ] &&
     grep -q "ver=1.0" "$dir/install/update.dat" && kill -0 "$updater"
-  local status=$?
-  kill "$updater" 2> /dev/null
-  wait "$updater" 2> /dev/null
-  return $status
 }
 update_without_url_fails() { update_fails '[file0]\r\nver=2.0\r\n'; }
 update_of_missing_download_fails() {
   update_fails '[file0]\r\nver=2.0\r\nurl=http://update-server.example/app/update/missing.exe\r\n'
 }
 
-make -s all >&2 || exit 1
+tray_icon_click_opens_updater_window() {
+  trayer --edge bottom --align right --widthtype request --height 24 > /dev/null 2>&1 &
+  local tray=$!
+  window panel > /dev/null && start 1.0 "$htm" && window 消息提示 > /dev/null && click panel &&
+    window 2.0 > /dev/null && window 1.0 > /dev/null &&
+    xwininfo -id "$(window 决策星自动更新程序)" | grep -q IsViewable && click Cancel && exits
+  local status=$?
+  kill $tray
+  wait $tray 2> /dev/null
+  return $status
+}
+
 run current_version_exits_quietly
 run declined_update_changes_nothing
 run update_replaces_and_starts_main_application
 run update_without_url_fails
 run update_of_missing_download_fails
+run tray_icon_click_opens_updater_window
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]

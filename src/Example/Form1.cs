@@ -142,6 +142,7 @@ namespace Example
             WindowState = FormWindowState.Minimized;
             SizeChanged += new EventHandler(Form1_SizeChanged);
             Closing += new CancelEventHandler(Form1_Closing);
+            notifyIcon1.Click += new EventHandler(notifyIcon1_Click);
             ResumeLayout(false);
             PerformLayout();
         }
@@ -157,8 +158,8 @@ namespace Example
 
         private void notifyIcon1_Click(object sender, EventArgs e)
         {
-            Visible = true;
             WindowState = FormWindowState.Normal;
+            Visible = true;
             notifyIcon1.Visible = false;
         }
 
