@@ -85,10 +85,20 @@ update_of_missing_download_fails() {
   update_fails '[file0]\r\nver=2.0\r\nurl=http://update-server.example/app/update/missing.exe\r\n'
 }
 
+# Whether the tray icon docks within 15 s: the panel of an empty tray is 2
+# pixels wide and grows when the icon docks.
+docked() {
+  for _ in $(seq 75); do
+    xwininfo -id "$(window panel)" | grep -q 'Width: 2$' || return 0
+    sleep 0.2
+  done
+  return 1
+}
+
 tray_icon_click_opens_updater_window() {
   trayer --edge bottom --align right --widthtype request --height 24 > /dev/null 2>&1 &
   local tray=$!
-  window panel > /dev/null && start 1.0 "$htm" && window 消息提示 > /dev/null && click panel &&
+  window panel > /dev/null && start 1.0 "$htm" && window 消息提示 > /dev/null && docked && click panel &&
     window 2.0 > /dev/null && window 1.0 > /dev/null &&
     xwininfo -id "$(window 决策星自动更新程序)" | grep -q IsViewable && click Cancel && exits
   local status=$?
