@@ -7,7 +7,7 @@ namespace Example
         [STAThread]
         private static void Main()
         {
-            Form1 form = new Form1();
+            new Form1();
         }
     }
 }
