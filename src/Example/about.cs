@@ -33,8 +33,7 @@ namespace Example
         public about()
         {
             InitializeComponent();
-            Process[] processes = Process.GetProcesses();
-            foreach (Process process in processes)
+            foreach (Process process in Process.GetProcesses())
             {
                 if (process.ProcessName == "决策星")
                 {
@@ -198,8 +197,7 @@ namespace Example
                 catch
                 {
                 }
-                string currentDir = Directory.GetCurrentDirectory();
-                File.Delete(currentDir + "/temp/决策星.exe");
+                File.Delete(Directory.GetCurrentDirectory() + "/temp/决策星.exe");
                 string ver = textBox2.Text;
                 string iniPath = Application.StartupPath + "\\update.dat";
                 WritePrivateProfileString("File0", "ver", ver, iniPath);
