@@ -19,7 +19,10 @@ window() {
   done
   return 1
 }
-press_ok() { w=$(window "$1") && xdotool windowfocus --sync "$w" key Return; }
+# xdotool stays for 2 s after the key, so that no process of the test
+# ends while the updater, going on, reads the names in the process list (Mono
+# throws for a process that has ended in between).
+press_ok() { w=$(window "$1") && xdotool windowfocus --sync "$w" key Return sleep 2; }
 click() { w=$(window "$1") && xdotool mousemove --window "$w" 12 12 click 1; }
 
 # Makes a fresh install folder ($dir/install; update.dat holds [file0] ver=$1
