@@ -12,7 +12,9 @@ $(release)/libkernel32.so: stubs/kernel32/kernel32.c | $(release)/update.exe
 $(download): stubs/main-app/Program.cs
 	mcs -out:$@ $<
 
+# -noreset: an X server that resets when its last client leaves refuses the
+# next client for a moment, and the tests start many short-lived clients.
 test: all
-	xvfb-run -a bash tests/run.sh
+	xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" bash tests/run.sh
 
 .PHONY: all test
