@@ -66,8 +66,12 @@ update_replaces_and_starts_main_application() {
   start "" "$htm"
   cp /bin/sleep "$dir/决策星" && { "$dir/决策星" 300; echo $? > "$dir/main-status"; } 2> /dev/null &
   echo old > "$dir/install/决策星.exe"
-  local size=$(stat -c %s "$download")
-  press_ok 消息提示 && window "已经下载$size 字节，全部共有${size}字节" > /dev/null && press_ok 信息提示 && exits &&
+  local size=$(stat -c %s "$download") server
+  # The server holds the download until the update window has loaded: Mono's
+  # WebClient drops the progress of a download made before its handler is set.
+  window 消息提示 > /dev/null && server=$(pgrep -f "server.py $port ") && kill -STOP "$server" &&
+    press_ok 消息提示 && window 决策星自动更新 > /dev/null && kill -CONT "$server" &&
+    window "已经下载$size 字节，全部共有${size}字节" > /dev/null && press_ok 信息提示 && exits &&
     [ "$(cat "$dir/main-status")" = 137 ] && cmp -s "$download" "$dir/install/决策星.exe" &&
     [ "$(ls "$dir/install/temp")" = tmp.html ] && grep -q "main application started" "$out" &&
     [ "$(cat "$dir/install/update.dat")" = "$(printf '[File0]\r\nver=2.0\r')" ] &&
