@@ -2,7 +2,8 @@
 # Start command: builds what is out of date, starts the update server stand-in,
 # runs update.exe in its install folder (copying it there when it is missing)
 # and stops the server when update.exe exits.
-# Usage: stubs/start.sh [INSTALL_FOLDER [SERVED_FOLDER]]; PORT sets the server's port.
+# Usage: stubs/start.sh [INSTALL_FOLDER [SERVED_FOLDER]]; PORT sets the server's port,
+# WORKDIR the working directory (INSTALL_FOLDER by default).
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
 release=$here/../src/update/bin/Release
@@ -14,4 +15,4 @@ python3 "$here/update-server/server.py" "$port" "${2:-$here/update-server}" 2>/d
 server=$!
 trap 'kill $server' EXIT
 until (: >/dev/tcp/127.0.0.1/"$port") 2>/dev/null; do kill -0 $server || exit 1; sleep 0.1; done
-cd "$install" && MONO_IOMAP=all http_proxy=http://127.0.0.1:$port mono update.exe
+cd "${WORKDIR:-$install}" && MONO_IOMAP=all http_proxy=http://127.0.0.1:$port mono "$install/update.exe"

@@ -26,13 +26,14 @@ press_ok() { w=$(window "$1") && xdotool windowfocus --sync "$w" key Return slee
 click() { w=$(window "$1") && xdotool mousemove --window "$w" 12 12 click 1; }
 
 # Makes a fresh install folder ($dir/install; update.dat holds [file0] ver=$1
-# unless $1 is empty) and a served folder whose update.htm holds the lines $2,
-# then starts the updater there in the background ($updater; output in $out).
+# unless $1 is empty) and a served folder whose update.htm holds the lines $2
+# unless $2 is empty, then starts the updater there in the background
+# ($updater; output in $out).
 start() {
   dir=$(mktemp -d)
   mkdir -p "$dir/install" "$dir/served/app/update"
   [ -n "$1" ] && printf '[file0]\r\nver=%s\r\n' "$1" > "$dir/install/update.dat"
-  printf '%b' "$2" > "$dir/served/app/update/update.htm"
+  [ -n "$2" ] && printf '%b' "$2" > "$dir/served/app/update/update.htm"
   cp "$download" "$dir/served/app/update/main.exe"
   out=$dir/out port=$((port + 1))
   PORT=$port timeout 120 "$root/stubs/start.sh" "$dir/install" "$dir/served" > "$out" 2>&1 &
@@ -62,8 +63,9 @@ declined_update_changes_nothing() {
     [ "$(ls "$dir/install/temp")" = tmp.html ] && [ ! -e "$dir/install/决策星.exe" ]
 }
 
+# Started from another working directory, it still updates its install folder.
 update_replaces_and_starts_main_application() {
-  start "" "$htm"
+  WORKDIR=/ start "" "$htm"
   cp /bin/sleep "$dir/决策星" && { "$dir/决策星" 300; echo $? > "$dir/main-status"; } 2> /dev/null &
   echo old > "$dir/install/决策星.exe"
   local size=$(stat -c %s "$download") server
@@ -93,6 +95,26 @@ update_of_missing_download_fails() {
   update_fails '[file0]\r\nver=2.0\r\nurl=http://update-server.example/app/update/missing.exe\r\n'
 }
 
+# A main application that still runs from its file (under another name, so the
+# updater doesn't end it) can't be replaced: the error shows, the download
+# stays for the next run and update.dat keeps the old ver.
+update_over_running_main_application_fails() {
+  start 1.0 "$htm"
+  cp /bin/sleep "$dir/install/决策星.exe" && ln "$dir/install/决策星.exe" "$dir/running" &&
+    ("$dir/running" 300 &) && press_ok 消息提示 && press_ok 信息提示 && press_ok 信息提示 &&
+    window 决策星自动更新 > /dev/null && cmp -s /bin/sleep "$dir/install/决策星.exe" &&
+    cmp -s "$download" "$dir/install/temp/决策星.exe" && grep -q "ver=1.0" "$dir/install/update.dat"
+  local status=$?
+  pkill -f "$dir/running"
+  return $status
+}
+
+# When update.htm can't be had, the check shows the error and exits on OK.
+failed_check_shows_error() {
+  start 1.0 ""
+  press_ok 信息提示 && exits && grep -q "ver=1.0" "$dir/install/update.dat"
+}
+
 # Whether the tray icon docks within 15 s: the panel of an empty tray is 2
 # pixels wide and grows when the icon docks.
 docked() {
@@ -120,6 +142,8 @@ run declined_update_changes_nothing
 run update_replaces_and_starts_main_application
 run update_without_url_fails
 run update_of_missing_download_fails
+run update_over_running_main_application_fails
+run failed_check_shows_error
 run tray_icon_click_opens_updater_window
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]

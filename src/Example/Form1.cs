@@ -27,15 +27,24 @@ namespace Example
         public Form1()
         {
             InitializeComponent();
-            string localIni = ".\\\\update.dat";
+            string localIni = Application.StartupPath + "\\update.dat";
             string url = "http://update-server.example/app/update/update.htm";
             string tempDir = Application.StartupPath + "\\temp";
             if (!Directory.Exists(tempDir))
                 Directory.CreateDirectory(tempDir);
             string tempFile = tempDir + "\\tmp.html";
             WebClient client = new WebClient();
-            client.DownloadFile(url, tempFile);
-            Stream stream = client.OpenRead(url);
+            Stream stream;
+            try
+            {
+                client.DownloadFile(url, tempFile);
+                stream = client.OpenRead(url);
+            }
+            catch (WebException ex)
+            {
+                MessageBox.Show(ex.Message, "信息提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                return;
+            }
             byte[] buffer = new byte[10000];
             int remaining = buffer.Length;
             int offset = 0;
@@ -48,6 +57,8 @@ namespace Example
                 remaining -= read;
                 Application.DoEvents();
             }
+            stream.Close();
+            client.Dispose();
             FileStream fileStream = new FileStream(tempFile, FileMode.OpenOrCreate, FileAccess.Write);
             fileStream.Write(buffer, 0, offset);
             fileStream.Close();
@@ -94,6 +105,15 @@ namespace Example
                     Close();
                 }
             }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && components != null)
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
         private void InitializeComponent()

@@ -7,7 +7,7 @@ namespace Example
         [STAThread]
         private static void Main()
         {
-            new Form1();
+            new Form1().Dispose();
         }
     }
 }

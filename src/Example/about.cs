@@ -41,14 +41,14 @@ namespace Example
                     break;
                 }
             }
-            string iniPath = ".\\\\temp\\tmp.html";
+            string iniPath = Application.StartupPath + "\\temp\\tmp.html";
             StringBuilder url = new StringBuilder(255);
             GetPrivateProfileString("file0", "url", "无法读取对应数值！", url, 255, iniPath);
             StringBuilder ver = new StringBuilder(255);
             GetPrivateProfileString("file0", "ver", "无法读取对应数值！", ver, 255, iniPath);
             textBox1.Text = "" + url;
             textBox2.Text = "" + ver;
-            textBox3.Text = ".\\\\temp\\决策星.exe";
+            textBox3.Text = Application.StartupPath + "\\temp\\决策星.exe";
             try
             {
                 progressBar1.Value = 0;
@@ -190,18 +190,20 @@ namespace Example
                 MessageBox.Show("更新完成！", "信息提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 try
                 {
-                    string source = ".\\temp\\决策星.exe";
-                    string target = ".\\决策星.exe";
+                    string source = Application.StartupPath + "\\temp\\决策星.exe";
+                    string target = Application.StartupPath + "\\决策星.exe";
                     File.Copy(source, target, true);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    MessageBox.Show(ex.Message, "信息提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    return;
                 }
-                File.Delete(Directory.GetCurrentDirectory() + "/temp/决策星.exe");
+                File.Delete(Application.StartupPath + "/temp/决策星.exe");
                 string ver = textBox2.Text;
                 string iniPath = Application.StartupPath + "\\update.dat";
                 WritePrivateProfileString("File0", "ver", ver, iniPath);
-                Process.Start("决策星.exe");
+                Process.Start(Application.StartupPath + "\\决策星.exe");
                 Close();
             }
         }
