@@ -190,7 +190,7 @@ namespace Example
                 MessageBox.Show("更新完成！", "信息提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 try
                 {
-                    string source = Application.StartupPath + "\\temp\\决策星.exe";
+                    string source = textBox3.Text;
                     string target = Application.StartupPath + "\\决策星.exe";
                     File.Copy(source, target, true);
                 }
@@ -199,7 +199,7 @@ namespace Example
                     MessageBox.Show(ex.Message, "信息提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     return;
                 }
-                File.Delete(Application.StartupPath + "/temp/决策星.exe");
+                File.Delete(textBox3.Text);
                 string ver = textBox2.Text;
                 string iniPath = Application.StartupPath + "\\update.dat";
                 WritePrivateProfileString("File0", "ver", ver, iniPath);
